@@ -157,9 +157,8 @@ namespace log4netAPI
         public void KillLogger()
         {
             // The repository must be shut down before the copy so the appender has released the
-            // temp file; the global shutdown also closes every other repository in the process.
+            // temp file; other managers' repositories stay open.
             log4net.LogManager.GetRepository(_repoName).Shutdown();
-            log4net.LogManager.Shutdown();
 
             //Copy Temp log file to a file named after the caller for easier opening.
             var logFileName = _callerFileName + "_LOG.txt";
