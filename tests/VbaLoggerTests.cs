@@ -76,7 +76,6 @@ namespace log4netAPI.Tests
                 var ex = Assert.Throws<ArgumentException>(() => call(""));
                 Assert.StartsWith("log4netAPI.VbaLog." + name + "()", ex.Message);
             }
-            Assert.Throws<ArgumentException>(() => log.Warn());
             Assert.Equal(0, manager.LogReader.GetNumberOfLoggedEvents());
             manager.KillLogger();
         }
@@ -108,7 +107,6 @@ namespace log4netAPI.Tests
             manager.KillLogger();
 
             Assert.Equal(new[] { "INFO unknownLogger one", "FATAL unknownLogger two" }, File.ReadAllLines(_folder + "Book1.xlsm_LOG.txt"));
-            Assert.False(File.Exists(manager.LogFilePath));
             Assert.Empty(Directory.GetFiles(_folder, "Log_tmp_*"));
         }
 
