@@ -83,6 +83,7 @@ namespace log4netAPI
         /// same seed and thus the same names.
         /// </summary>
         private static readonly Random Random = new Random();
+        private const int MaxSizeRollBackups = 5;
         private readonly string _folderPath;
         private readonly string _callerFileName;
         public VbaLogReader LogReader { get; }
@@ -116,7 +117,7 @@ namespace log4netAPI
             roller.Layout = patternLayout;
             // Keeps at most 5 rolled backups of 10MB each, besides the current file, so roughly
             // 60MB on disk at most.
-            roller.MaxSizeRollBackups = 5;
+            roller.MaxSizeRollBackups = MaxSizeRollBackups;
             roller.MaximumFileSize = "10MB";
             roller.RollingStyle = RollingFileAppender.RollingMode.Size;
             roller.StaticLogFileName = true;
@@ -162,9 +163,23 @@ namespace log4netAPI
 
             //Copy Temp log file to a file named after the caller for easier opening.
             var logFileName = _callerFileName + "_LOG.txt";
-            // Only the active temp file is copied; rolled backups created after 10MB are left
-            // behind in the folder. An existing caller log is overwritten.
-            System.IO.File.Copy(LogFilePath, _folderPath + logFileName, true);
+            // The rolled backups, oldest first, and then the active temp file are joined into the
+            // caller log and deleted. An existing caller log is overwritten.
+            var backups = Enumerable.Range(1, MaxSizeRollBackups).Reverse().Select(i => LogFilePath + "." + i)
+                .Where(System.IO.File.Exists).ToList();
+            using (var tempLog = System.IO.File.OpenRead(LogFilePath))
+            using (var callerLog = System.IO.File.Create(_folderPath + logFileName))
+            {
+                foreach (var backup in backups)
+                {
+                    using (var input = System.IO.File.OpenRead(backup))
+                    {
+                        input.CopyTo(callerLog);
+                    }
+                }
+                tempLog.CopyTo(callerLog);
+            }
+            backups.ForEach(System.IO.File.Delete);
             System.IO.File.Delete(LogFilePath);
         }
     }
