@@ -131,10 +131,9 @@ namespace log4netAPI
             // MemoryAppender is used to get hold of the recent log events,
             // giving the user of the log object a way to respond to events in code.
 
-            var loggerName = RandomString(8);
             // The memory appender keeps every event until popped; without regular reads it grows
             // for the whole session.
-            var memoryAppender = new MemoryAppender { Name = loggerName };
+            var memoryAppender = new MemoryAppender { Name = RandomString(8) };
             memoryAppender.ActivateOptions();
             myRepository.Root.AddAppender(memoryAppender);
 
