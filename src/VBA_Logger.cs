@@ -160,13 +160,13 @@ namespace log4netAPI
             log4net.LogManager.GetRepository(_repoName).Shutdown();
 
             //Copy Temp log file to a file named after the caller for easier opening.
-            var logFileName = _callerFileName + "_LOG.txt";
+            var callerLogFileName = _callerFileName + "_LOG.txt";
             // The rolled backups, oldest first, and then the active temp file are joined into the
             // caller log and deleted. An existing caller log is overwritten.
             var backups = Enumerable.Range(1, MaxSizeRollBackups).Reverse().Select(i => LogFilePath + "." + i)
                 .Where(System.IO.File.Exists).ToList();
             using (var tempLog = System.IO.File.OpenRead(LogFilePath))
-            using (var callerLog = System.IO.File.Create(_folderPath + logFileName))
+            using (var callerLog = System.IO.File.Create(_folderPath + callerLogFileName))
             {
                 foreach (var backup in backups)
                 {
