@@ -157,7 +157,7 @@ namespace log4netAPI
         {
             // The repository must be shut down before the copy so the appender has released the
             // temp file; other managers' repositories stay open.
-            log4net.LogManager.GetRepository(_repoName).Shutdown();
+            LogManager.GetRepository(_repoName).Shutdown();
 
             //Copy Temp log file to a file named after the caller for easier opening.
             var callerLogFileName = _callerFileName + "_LOG.txt";
